@@ -107,12 +107,16 @@ namespace LANDANIX.Example
             Frames(1);
         }
 
-        /// <summary>Clique au centre du dernier bouton dessiné dont le texte commence par <paramref name="text"/>.</summary>
+        /// <summary>
+        /// Clique au centre du dernier bouton dessiné dont le texte commence par <paramref name="text"/>,
+        /// puis fait tourner une image : l'effet du bouton, pris après les libellés, s'y voit.
+        /// </summary>
         public void Button(string text)
         {
             var found = Buttons.LastOrDefault(b => b.Text.StartsWith(text, StringComparison.Ordinal));
             if (found.Text == null) throw new ArgumentException($"Aucun bouton ne commence par « {text} ».");
             Click(found.Rect.x + found.Rect.width * 0.5f, Screen.height - (found.Rect.y + found.Rect.height * 0.5f));
+            Frames(1);
         }
 
         public string Show()

@@ -98,10 +98,8 @@ namespace LANDANIX.Tests
             host.Button("Mesure");
             Assert.Equal("Bac_Zone", host.Scene);
             Assert.NotNull(Object.FindObjectOfType<SandboxZone>());
-            host.Frames(1);
             host.Button("Restauration");
             Assert.Equal("Bac_Restauration", host.Scene);
-            host.Frames(1);
             host.Button("Planète");
             Assert.Equal("Bac_Planete", host.Scene);
             Assert.Equal(162, Object.FindObjectOfType<SandboxPlanet>().TileCount);

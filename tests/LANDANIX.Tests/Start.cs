@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using LANDANIX.Example;
 using UnityEngine;
 using Xunit;
@@ -18,6 +19,28 @@ namespace LANDANIX.Tests
             var host = new Host(scene);
             host.Frames(1);
             return host;
+        }
+
+        /// <summary>Etat prive d'un script, lu comme l'inspecteur d'Unity le montrerait.</summary>
+        public static T Field<T>(object script, string name) =>
+            (T)script.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(script);
+
+        /// <summary>Pixel (origine en bas a gauche) ou la camera voit un point du monde.</summary>
+        public static Vector2 ScreenOf(Vector3 world)
+        {
+            Transform camera = Object.FindObjectOfType<Camera>().transform;
+            Vector3 local = Quaternion.Inverse(camera.rotation) * (world - camera.position);
+            float tan = Mathf.Sin(30f * Mathf.Deg2Rad) / Mathf.Cos(30f * Mathf.Deg2Rad);
+            float aspect = (float)Screen.width / Screen.height;
+            return new Vector2((local.x / local.z / (tan * aspect) + 1f) * 0.5f * Screen.width,
+                (local.y / local.z / tan + 1f) * 0.5f * Screen.height);
+        }
+
+        /// <summary>Fait tourner des images jusqu'a la condition, au plus <paramref name="limit"/>.</summary>
+        public static void Until(this Host host, System.Func<bool> done, int limit)
+        {
+            for (int i = 0; i < limit && !done(); i++) host.Frames(1);
+            Assert.True(done(), "condition jamais atteinte");
         }
     }
 }
