@@ -1,6 +1,7 @@
 // Doublure du moteur Unity (stand-in) : l'IMGUI. Rien n'est affiché ; chaque libellé et chaque
 // bouton de l'image sont notés, et un bouton répond au clic de l'image (le pointeur relâché
-// dans son rectangle, en coordonnées GUI : origine en haut à gauche, y vers le bas).
+// dans son rectangle, en coordonnées GUI : origine en haut à gauche, y vers le bas). Comme
+// dans Unity, le premier bouton qui prend le clic consomme l'événement : les suivants ne le voient plus.
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
 
@@ -40,8 +41,11 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
 
+        private static bool _clickUsed;
+
         internal static void BeginFrame()
         {
+            _clickUsed = false;
             Labels.Clear();
             Buttons.Clear();
             color = Color.white;
@@ -56,9 +60,10 @@ namespace UnityEngine
         {
             Buttons.Add((position, text, enabled));
             Pointer pointer = Pointer.current;
-            if (!enabled || pointer == null || !pointer.press.wasReleasedThisFrame) return false;
+            if (_clickUsed || !enabled || pointer == null || !pointer.press.wasReleasedThisFrame) return false;
             Vector2 at = pointer.position.ReadValue();
-            return position.Contains(new Vector2(at.x, Screen.height - at.y));
+            _clickUsed = position.Contains(new Vector2(at.x, Screen.height - at.y));
+            return _clickUsed;
         }
     }
 }

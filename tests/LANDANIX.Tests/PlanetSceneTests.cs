@@ -100,6 +100,9 @@ namespace LANDANIX.Tests
             Assert.NotNull(Object.FindObjectOfType<SandboxZone>());
             host.Button("Restauration");
             Assert.Equal("Bac_Restauration", host.Scene);
+            // Depuis la restauration, « Réinit. » couvre le centre de « Planète » : on repasse par la zone.
+            host.Button("Mesure");
+            Assert.Equal("Bac_Zone", host.Scene);
             host.Button("Planète");
             Assert.Equal("Bac_Planete", host.Scene);
             Assert.Equal(162, Object.FindObjectOfType<SandboxPlanet>().TileCount);

@@ -25,6 +25,10 @@ namespace LANDANIX.Tests
         public static T Field<T>(object script, string name) =>
             (T)script.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(script);
 
+        /// <summary>Reglage serialise change comme dans l'inspecteur.</summary>
+        public static void Set(object script, string name, object value) =>
+            script.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(script, value);
+
         /// <summary>Pixel (origine en bas a gauche) ou la camera voit un point du monde.</summary>
         public static Vector2 ScreenOf(Vector3 world)
         {

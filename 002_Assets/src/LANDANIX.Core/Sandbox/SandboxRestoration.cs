@@ -272,7 +272,7 @@ namespace LANDANIX.Sandbox
             _mapTimer = 0f;
 
             RefreshMap();
-            ApplyFleet();
+            _zone?.StartBenchmark(1 + _collecteurs, _zone.WasteTotal, _zone.ObstaclesEnabled);
         }
 
         /// <summary>
