@@ -70,7 +70,6 @@ namespace UnityEngine
             {
                 if (_white != null) return _white;
                 _white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "Blanc" };
-                _white.SetPixels32(new Color32[16]);
                 for (int i = 0; i < 16; i++) _white._pixels[i] = new Color32(255, 255, 255, 255);
                 return _white;
             }

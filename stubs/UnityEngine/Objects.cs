@@ -140,7 +140,7 @@ namespace UnityEngine
         /// <summary>Rayon de perspective par un pixel (origine de l'écran en bas à gauche).</summary>
         public Ray ScreenPointToRay(Vector2 pixel)
         {
-            float tan = Mathf.Sin(fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Cos(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float tan = (float)System.Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float aspect = (float)Screen.width / Screen.height;
             var local = new Vector3((pixel.x / Screen.width * 2f - 1f) * tan * aspect, (pixel.y / Screen.height * 2f - 1f) * tan, 1f);
             return new Ray(transform.position, transform.rotation * local);

@@ -80,9 +80,7 @@ namespace UnityEngine.SceneManagement
             string sceneName = _pending;
             _pending = null;
 
-            foreach (var gameObject in GameObject.Loaded)
-                foreach (var component in gameObject.Components)
-                    if (component is MonoBehaviour script && script.isActiveAndEnabled) script.Send("OnDisable");
+            foreach (var gameObject in GameObject.Loaded) gameObject.SetActive(false);
             GameObject.Loaded.Clear();
 
             _active = sceneName;

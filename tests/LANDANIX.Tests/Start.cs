@@ -34,7 +34,7 @@ namespace LANDANIX.Tests
         {
             Transform camera = Object.FindObjectOfType<Camera>().transform;
             Vector3 local = Quaternion.Inverse(camera.rotation) * (world - camera.position);
-            float tan = Mathf.Sin(30f * Mathf.Deg2Rad) / Mathf.Cos(30f * Mathf.Deg2Rad);
+            float tan = (float)System.Math.Tan(30f * Mathf.Deg2Rad);
             float aspect = (float)Screen.width / Screen.height;
             return new Vector2((local.x / local.z / (tan * aspect) + 1f) * 0.5f * Screen.width,
                 (local.y / local.z / tan + 1f) * 0.5f * Screen.height);
