@@ -167,6 +167,13 @@ namespace LANDANIX.Tests
             Restart(("_metalPerWaste", 0.1f));
             Assert.Contains("IMPASSE — Metal : il manque", Report);
 
+            // Robot en main : un bouton du panneau, même éteint, n'est pas un ordre au sol.
+            Vector2 robot = Start.ScreenOf(Start.Field<Vector3[]>(_zone, "_robotPositions")[0]);
+            _host.Click(robot.x, robot.y);
+            _host.Button("Dépollueur");
+            Assert.Contains("ROBOT EN MAIN — en attente", _host.Labels[0]);
+            _host.Key("escape");
+
             _host.Button("vitesse ×1");
             Assert.Equal(2f, Time.timeScale);
             _host.Button("vitesse ×2");
@@ -189,7 +196,7 @@ namespace LANDANIX.Tests
             _host.Button("Irrigateur");
             Tap(5f, 0f);
             _host.Until(() => Report.StartsWith("ZONE RESTAURÉE en"), 3000);
-            Assert.Equal(0, _zone.WasteRemaining);
+            Assert.Equal(5, _zone.Collected);
             Assert.Contains("Reste à bâtir : rien", Report);
 
             string restored = Report;

@@ -115,6 +115,20 @@ namespace LANDANIX.Tests
             host.Until(() => host.Labels[0].Contains("· chargé"), 300);
             Assert.Contains("en attente", host.Labels[0]);
 
+            // Chargé, un autre déchet touché n'est pas ramassé : le premier serait perdu.
+            robots = Start.Field<Vector3[]>(zone, "_robotPositions");
+            var alive = Start.Field<bool[]>(zone, "_wasteAlive");
+            int other = Enumerable.Range(0, waste.Length).First(i =>
+            {
+                var flat = new Vector3(waste[i].x, 0f, waste[i].z);
+                return alive[i] && Clear(flat) && flat.magnitude > 14f && Vector3.Distance(robots[0], flat) < 12f && robots.All(r => Vector3.Distance(r, flat) > 5f);
+            });
+            at = Start.ScreenOf(new Vector3(waste[other].x, 0f, waste[other].z));
+            host.Click(at.x, at.y);
+            Assert.Contains("[se déplacer]", host.Labels[0]);
+            host.Until(() => host.Labels[0].Contains("en attente"), 300);
+            Assert.Contains("· chargé", host.Labels[0]);
+
             int collected = zone.Collected;
             // Pres du depot, a l'ecart des autres robots.
             robots = Start.Field<Vector3[]>(zone, "_robotPositions");
@@ -127,7 +141,6 @@ namespace LANDANIX.Tests
             Assert.True(zone.Collected > collected);
 
             // Sol libre : le robot y va, la camera le suit.
-            var alive = Start.Field<bool[]>(zone, "_wasteAlive");
             robots = Start.Field<Vector3[]>(zone, "_robotPositions");
             Vector3 point = Enumerable.Range(0, 400).Select(k => new Vector3(k % 20 * 3f - 30f, 0f, k / 20 * 3f - 10f))
                 .First(p => Clear(p) && p.magnitude > 12f && robots.All(r => Vector3.Distance(r, p) > 5f) &&
@@ -150,6 +163,9 @@ namespace LANDANIX.Tests
             at = Start.ScreenOf(Start.Field<Vector3[]>(zone, "_robotPositions")[0]);
             host.Click(at.x, at.y);
             Assert.Contains("EN MAIN", host.Labels[0]);
+            // Un bouton du banc n'est pas un ordre au sol.
+            host.Button("Courbe");
+            Assert.Contains("EN MAIN — en attente   [en attente d'ordre]", host.Labels[0]);
             host.Button("Relâcher");
             Assert.Contains("Toucher un robot pour le prendre en main", host.Labels[0]);
         }

@@ -463,20 +463,20 @@ namespace LANDANIX.Sandbox
 
         /// <summary>
         /// En mode pose ou démontage, le clic ne donne plus d'ordre au robot et sert à
-        /// poser ou démonter. Garde de glissement : au-delà de 14 px relevés par le rig,
-        /// le geste est un panoramique, pas un clic.
+        /// poser ou démonter ; sur le panneau, il n'en donne dans aucun mode. Garde de
+        /// glissement : au-delà de 14 px relevés par le rig, le geste est un panoramique, pas un clic.
         /// </summary>
         private void ReadPlacement()
         {
-            if (_zone != null) _zone.SuppressPointerOrders = _buildMode || _removeMode;
+            var pointer = Pointer.current;
+            Vector2 screen = pointer != null ? pointer.position.ReadValue() : Vector2.zero;
+            bool onPanel = _panelRect.Contains(new Vector2(screen.x, Screen.height - screen.y));
+            if (_zone != null) _zone.SuppressPointerOrders = _buildMode || _removeMode || onPanel;
             _previewValid = false;
 
             if (_camera == null || (!_buildMode && !_removeMode)) return;
-            var pointer = Pointer.current;
             if (pointer == null) return;
 
-            Vector2 screen = pointer.position.ReadValue();
-            bool onPanel = _panelRect.Contains(new Vector2(screen.x, Screen.height - screen.y));
             bool pointing = Mouse.current != null || pointer.press.isPressed;
             if (!onPanel && pointing && TryGroundPoint(screen, out var point))
             {
@@ -571,7 +571,7 @@ namespace LANDANIX.Sandbox
         /// </summary>
         private void CheckCompletion()
         {
-            if (_zone == null || _zone.WasteRemaining > 0) return;
+            if (_zone == null || _zone.WasteRemaining > 0 || _zone.RunActive) return;
             if (_soil.Total > 0.5f || _water.Total > 0.5f || _arid.Total > 0.5f) return;
             _finished = true;
             _lastMessage = $"ZONE RESTAURÉE en {_elapsed:F0} s";

@@ -944,9 +944,9 @@ namespace LANDANIX.Sandbox
 
             Vector2 screen = pointer.position.ReadValue();
 
-            // Le bas de l'écran porte les boutons du banc : un tap dessus n'est
-            // pas un ordre donné au sol.
-            if (screen.y < Screen.height * 0.24f)
+            // Le bas de l'écran porte les boutons du banc, jusque sous la courbe :
+            // un tap dessus n'est pas un ordre donné au sol.
+            if (screen.y < Screen.height * 0.24f || (_showBenchUi && screen.y < Screen.height - _chartPanel.yMax))
             {
                 return;
             }
@@ -973,7 +973,7 @@ namespace LANDANIX.Sandbox
                 return;
             }
 
-            // Ordre en main : zone de livraison d'abord, puis déchet, puis sol libre.
+            // Ordre en main : zone de livraison d'abord, puis déchet (à vide), puis sol libre.
             Vector3 depot = DepotPosition();
             float toDepot = (new Vector3(point.x, 0f, point.z) - depot).magnitude;
             if (toDepot <= _depotRadius + _pickTolerance)
@@ -984,7 +984,7 @@ namespace LANDANIX.Sandbox
             }
 
             int nearestWaste = NearestWaste(point);
-            if (nearestWaste >= 0)
+            if (nearestWaste >= 0 && !_robotCarrying[_controlled])
             {
                 ReleaseClaim(_controlled);
                 _wasteClaimedBy[nearestWaste] = _controlled;
