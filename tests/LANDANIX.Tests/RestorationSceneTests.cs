@@ -45,8 +45,12 @@ namespace LANDANIX.Tests
             Assert.Equal(2, _zone.RobotCount);
             Assert.Contains("Immobilisé : 8 M", Report);
             Assert.Equal(_zone.Collected * 0.8f - 8f, Metal, 3);
+            // Recyclé en charge : son déchet reste dans la zone.
+            _host.Until(() => Start.Field<bool[]>(_zone, "_robotCarrying")[1], 900);
             _host.Button("− Collecteur");
             Assert.Equal(1, _zone.RobotCount);
+            bool carrying = Start.Field<bool[]>(_zone, "_robotCarrying")[0];
+            Assert.Equal(_zone.WasteTotal, _zone.WasteRemaining + _zone.Collected + (carrying ? 1 : 0));
             Assert.Contains("Immobilisé : rien", Report);
             Assert.Equal(_zone.Collected * 0.8f - 4f, Metal, 3);
 

@@ -380,6 +380,21 @@ namespace LANDANIX.Sandbox
                 _runRobots = _robotCount;
             }
 
+            // Un robot supprimé en charge pose son déchet là où il est, plutôt que de l'emporter.
+            for (int i = _robotCount; i < previous; i++)
+            {
+                int slot = _robotCarrying[i] ? System.Array.IndexOf(_wasteAlive, false) : -1;
+                if (slot < 0)
+                {
+                    continue;
+                }
+
+                _wastePositions[slot] = new Vector3(_robotPositions[i].x, _wasteScale * 0.5f, _robotPositions[i].z);
+                _wastePathDistance[slot] = _field.DistanceAt(_grid.WorldToCell(_robotPositions[i].x, _robotPositions[i].z));
+                _wasteAlive[slot] = true;
+                _wasteRemaining++;
+            }
+
             System.Array.Resize(ref _robotPositions, _robotCount);
             System.Array.Resize(ref _robotFacing, _robotCount);
             System.Array.Resize(ref _robotOrderPoint, _robotCount);
