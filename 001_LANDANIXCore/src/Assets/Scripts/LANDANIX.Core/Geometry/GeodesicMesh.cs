@@ -48,7 +48,7 @@ namespace LANDANIX.Core.Geometry
             int[] icoFaces = Icosahedron.Faces();
 
             var vertices = new List<Vec3>();
-            var lookup = new Dictionary<ValueTuple<long, long, long>, int>();
+            var lookup = new Dictionary<(long, long, long), int>();
             var faces = new List<int>();
 
             for (int f = 0; f < icoFaces.Length; f += 3)
@@ -82,9 +82,9 @@ namespace LANDANIX.Core.Geometry
             return new GeodesicMesh(vertices.ToArray(), faces.ToArray());
         }
 
-        private static int Intern(Vec3 p, List<Vec3> vertices, Dictionary<ValueTuple<long, long, long>, int> lookup)
+        private static int Intern(Vec3 p, List<Vec3> vertices, Dictionary<(long, long, long), int> lookup)
         {
-            var key = ((long)System.Math.Round(p.X / Quantum), (long)System.Math.Round(p.Y / Quantum), (long)System.Math.Round(p.Z / Quantum));
+            var key = ((long)Math.Round(p.X / Quantum), (long)Math.Round(p.Y / Quantum), (long)Math.Round(p.Z / Quantum));
             if (lookup.TryGetValue(key, out int existing)) return existing;
 
             int id = vertices.Count;
@@ -151,7 +151,7 @@ namespace LANDANIX.Core.Geometry
         // en est trop proche.
         private static void TangentBasis(Vec3 normal, out Vec3 u, out Vec3 w)
         {
-            Vec3 pole = System.Math.Abs(normal.X) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0);
+            Vec3 pole = Math.Abs(normal.X) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0);
             u = Vec3.Cross(normal, pole).Normalized;
             w = Vec3.Cross(normal, u).Normalized;
         }
@@ -165,14 +165,14 @@ namespace LANDANIX.Core.Geometry
             for (int i = 0; i < n; i++)
             {
                 Vec3 dir = points[i] - center;
-                angle[i] = System.Math.Atan2(Vec3.Dot(dir, w), Vec3.Dot(dir, u));
+                angle[i] = Math.Atan2(Vec3.Dot(dir, w), Vec3.Dot(dir, u));
                 order[i] = i;
             }
             Array.Sort(angle, order);
 
-            var stable = new Vec3[n];
-            for (int i = 0; i < n; i++) stable[i] = points[order[i]];
-            Array.Copy(stable, points, n);
+            var sorted = new Vec3[n];
+            for (int i = 0; i < n; i++) sorted[i] = points[order[i]];
+            Array.Copy(sorted, points, n);
 
             if (payload != null)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using LANDANIX.Core.Geometry;
 
 namespace LANDANIX.Core.Navigation
@@ -43,7 +44,7 @@ namespace LANDANIX.Core.Navigation
         /// <param name="source">Cellule source.</param>
         public static DistanceField From(ObstacleGrid grid, Cell source)
         {
-            if (grid == null) throw new ArgumentNullException("grid");
+            if (grid == null) throw new ArgumentNullException(nameof(grid));
 
             int n = grid.Width * grid.Height;
             var distance = new float[n];
@@ -126,7 +127,7 @@ namespace LANDANIX.Core.Navigation
         // inaccessible ou si la descente echoue (boucle bornee a W×H+1 pas).
         /// <param name="from">Cellule de depart.</param>
         /// <param name="path">Chemin résultant.</param>
-        public bool TryBuildPath(Cell from, System.Collections.Generic.List<Cell> path)
+        public bool TryBuildPath(Cell from, List<Cell> path)
         {
             path.Clear();
             if (!IsReachable(from.X, from.Y)) return false;
@@ -136,8 +137,7 @@ namespace LANDANIX.Core.Navigation
             int safety = Grid.Width * Grid.Height + 1;
             while (DistanceAt(current) > 0f && safety-- > 0)
             {
-                Cell step;
-                if (!TryStepTowardsSource(current.X, current.Y, out step)) return false;
+                if (!TryStepTowardsSource(current.X, current.Y, out Cell step)) return false;
                 current = step;
                 path.Add(current);
             }
@@ -152,7 +152,7 @@ namespace LANDANIX.Core.Navigation
             private float[] _keys;
             private int _count;
 
-            public MinHeap(int capacity) { _items = new int[System.Math.Max(16, capacity / 4)]; _keys = new float[_items.Length]; }
+            public MinHeap(int capacity) { _items = new int[Math.Max(16, capacity / 4)]; _keys = new float[_items.Length]; }
 
             public void Push(int item, float key)
             {

@@ -21,8 +21,8 @@ namespace LANDANIX.Core.Navigation
 
         public ObstacleGrid(int width, int height, double cellSize, double minX, double minZ)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException("width", "Grille vide.");
-            if (cellSize <= 0.0) throw new ArgumentOutOfRangeException("cellSize", "Taille de cellule invalide.");
+            if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width), "Grille vide.");
+            if (cellSize <= 0.0) throw new ArgumentOutOfRangeException(nameof(cellSize), "Taille de cellule invalide.");
             Width = width; Height = height; CellSize = cellSize; MinX = minX; MinZ = minZ;
             _blocked = new bool[width * height];
         }
@@ -76,8 +76,7 @@ namespace LANDANIX.Core.Navigation
             for (int y = min.Y; y <= max.Y; y++)
                 for (int x = min.X; x <= max.X; x++)
                 {
-                    double wx, wz;
-                    CellToWorld(x, y, out wx, out wz);
+                    CellToWorld(x, y, out double wx, out double wz);
                     double dx = wx - centreX, dz = wz - centreZ;
                     if (dx * dx + dz * dz <= r2) SetBlocked(x, y, true);
                 }

@@ -20,8 +20,8 @@ namespace LANDANIX.Core.Restoration
 
         public PollutionMap(int width, int height, double cellSize, double minX, double minZ)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException("width", "Carte vide.");
-            if (cellSize <= 0.0) throw new ArgumentOutOfRangeException("cellSize", "Taille de cellule invalide.");
+            if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width), "Carte vide.");
+            if (cellSize <= 0.0) throw new ArgumentOutOfRangeException(nameof(cellSize), "Taille de cellule invalide.");
             Width = width; Height = height; CellSize = cellSize; MinX = minX; MinZ = minZ;
             _values = new float[width * height];
         }
@@ -73,7 +73,7 @@ namespace LANDANIX.Core.Restoration
         // Remplit les cases du disque et fixe le total initial.
         public void FillDisc(double centreX, double centreZ, double radius, float value)
         {
-            ForEachCellInDisc(centreX, centreZ, radius, (index, _) => _values[index] = Clamp01(value));
+            ForEachCellInDisc(centreX, centreZ, radius, index => _values[index] = Clamp01(value));
             InitialTotal = Total;
         }
 
@@ -81,7 +81,7 @@ namespace LANDANIX.Core.Restoration
         public float CleanDisc(double centreX, double centreZ, double radius, float amount)
         {
             float removed = 0f;
-            ForEachCellInDisc(centreX, centreZ, radius, (index, _) =>
+            ForEachCellInDisc(centreX, centreZ, radius, index =>
             {
                 float taken = Math.Min(_values[index], amount);
                 _values[index] -= taken;
@@ -97,12 +97,12 @@ namespace LANDANIX.Core.Restoration
             if (total <= 0f) return 1f;
 
             float inside = 0f;
-            ForEachCellInDisc(centreX, centreZ, radius, (index, _) => inside += _values[index]);
+            ForEachCellInDisc(centreX, centreZ, radius, index => inside += _values[index]);
             return inside / total;
         }
 
         // Appelle action sur chaque case de la carte dont le centre tombe dans le disque.
-        private void ForEachCellInDisc(double centreX, double centreZ, double radius, Action<int, int> action)
+        private void ForEachCellInDisc(double centreX, double centreZ, double radius, Action<int> action)
         {
             int minX = CellX(centreX - radius);
             int maxX = CellX(centreX + radius);
@@ -119,7 +119,7 @@ namespace LANDANIX.Core.Restoration
                     double wx = MinX + (x + 0.5) * CellSize;
                     double wz = MinZ + (y + 0.5) * CellSize;
                     double dx = wx - centreX, dz = wz - centreZ;
-                    if (dx * dx + dz * dz <= r2) action(y * Width + x, 0);
+                    if (dx * dx + dz * dz <= r2) action(y * Width + x);
                 }
             }
         }
