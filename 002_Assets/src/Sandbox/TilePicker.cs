@@ -1,3 +1,4 @@
+using LANDANIX.Core.Geometry;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -80,7 +81,7 @@ namespace LANDANIX.Sandbox
             }
 
             Vector3 local = _planet.transform.InverseTransformDirection((ray.origin + (ray.direction * distance)) - centre).normalized;
-            tileIndex = _planet.Grid.FindTile(new LANDANIX.Core.Geometry.Vec3(local.x, local.y, local.z)).Index;
+            tileIndex = _planet.Grid.FindTile(new Vec3(local.x, local.y, local.z)).Index;
             return true;
         }
 
@@ -146,7 +147,7 @@ namespace LANDANIX.Sandbox
             string text = $"Tuiles : {_planet.TileCount}    {fps:F0} ips    {(_frameTimeAverage * 1000f):F1} ms\n";
             if (display >= 0)
             {
-                LANDANIX.Core.Geometry.Tile tile = _planet.Grid.Tiles[display];
+                Tile tile = _planet.Grid.Tiles[display];
                 text += $"Tuile {tile.Index} — {(tile.IsPentagon ? "PENTAGONE" : "hexagone")}\n";
                 text += "Voisines : " + string.Join(", ", tile.Neighbours);
             }

@@ -25,7 +25,7 @@ namespace LANDANIX.Sandbox
     /// </remarks>
     public sealed class SandboxRestoration : MonoBehaviour
     {
-        #region Finition des machines
+        #region Machines
 
         /// <summary>Les quatre espèces, dans l'ordre du bouton qui les pose.</summary>
         private const int MachineTypeCount = 4;
@@ -101,7 +101,7 @@ namespace LANDANIX.Sandbox
         [SerializeField] private Color _waterClean = new(0.18f, 0.45f, 0.68f);
         #endregion
 
-        #region Graines du terrain
+        #region État
 
         private Texture2D _mapTexture;
         private Material _mapInstance;
@@ -352,7 +352,7 @@ namespace LANDANIX.Sandbox
             _ => new ResourceAmounts((ResourceKind.Metal, _irrigateurMetal)),
         };
 
-        private ResourceAmounts CollecteurCost => new(((ResourceKind.Metal, _collecteurMetal)));
+        private ResourceAmounts CollecteurCost => new((ResourceKind.Metal, _collecteurMetal));
 
         /// <summary>Achat et recyclage d'un collecteur, remboursés comme une machine.</summary>
         private void BuyCollecteur()
@@ -416,14 +416,14 @@ namespace LANDANIX.Sandbox
                 return false;
             }
 
-            float fromWater = position.x - _waterCentre.x;
+            float fromWaterX = position.x - _waterCentre.x;
             float fromWaterZ = position.z - _waterCentre.y;
-            bool inWater = fromWater * fromWater + fromWaterZ * fromWaterZ <= _waterRadius * _waterRadius;
+            bool inWater = fromWaterX * fromWaterX + fromWaterZ * fromWaterZ <= _waterRadius * _waterRadius;
 
             if (type == MachineType.Epurateur || type == MachineType.Pompe)
             {
                 float limit = _waterRadius + _machineRadius;
-                if (fromWater * fromWater + fromWaterZ * fromWaterZ > limit * limit)
+                if (fromWaterX * fromWaterX + fromWaterZ * fromWaterZ > limit * limit)
                 {
                     reason = type == MachineType.Pompe
                         ? "Une pompe doit être au bord de l'eau." : "Un épurateur doit atteindre l'eau.";
@@ -592,10 +592,10 @@ namespace LANDANIX.Sandbox
                 {
                     double wx = _soil.MinX + (x + 0.5) * _soil.CellSize;
                     double wz = _soil.MinZ + (z + 0.5) * _soil.CellSize;
-                    double fromWater = wx - _waterCentre.x;
+                    double fromWaterX = wx - _waterCentre.x;
                     double fromWaterZ = wz - _waterCentre.y;
                     Color view;
-                    if (fromWater * fromWater + fromWaterZ * fromWaterZ <= reach)
+                    if (fromWaterX * fromWaterX + fromWaterZ * fromWaterZ <= reach)
                     {
                         view = Color.Lerp(_waterClean, _waterDirty, _water[x, z]);
                     }
@@ -774,8 +774,8 @@ namespace LANDANIX.Sandbox
 
             float wasteMetal = (_zone?.WasteRemaining ?? 0) * _metalPerWaste;
             var needed = StillNeeded();
-            var managed = new ResourceAmounts((ResourceKind.Metal, wasteMetal));
-            var shortages = _economy.Forecast(needed, managed);
+            var income = new ResourceAmounts((ResourceKind.Metal, wasteMetal));
+            var shortages = _economy.Forecast(needed, income);
 
             string report =
                 $"MÉTAL {_economy.Stock[ResourceKind.Metal]:F0}   " +
@@ -800,29 +800,29 @@ namespace LANDANIX.Sandbox
 
             GUI.Label(new Rect(x, y, panelWidth, Screen.height * 0.5f), report, style);
 
-            float button_height = Mathf.Max(Screen.height * 0.105f, 110f);
+            float buttonHeight = Mathf.Max(Screen.height * 0.105f, 110f);
             float space = 8f;
             float column = (panelWidth - space) * 0.5f;
-            float top = Screen.height - (button_height + space) * 4f - space;
+            float top = Screen.height - (buttonHeight + space) * 4f - space;
 
-            MachineButton(new Rect(x, top, column, button_height), MachineType.Depollueur, "Dépollueur", button);
-            MachineButton(new Rect(x + column + space, top, column, button_height), MachineType.Epurateur, "Épurateur", button);
-            top += button_height + space;
-            MachineButton(new Rect(x, top, column, button_height), MachineType.Pompe, "Pompe", button);
-            MachineButton(new Rect(x + column + space, top, column, button_height), MachineType.Irrigateur, "Irrigateur", button);
-            top += button_height + space;
+            MachineButton(new Rect(x, top, column, buttonHeight), MachineType.Depollueur, "Dépollueur", button);
+            MachineButton(new Rect(x + column + space, top, column, buttonHeight), MachineType.Epurateur, "Épurateur", button);
+            top += buttonHeight + space;
+            MachineButton(new Rect(x, top, column, buttonHeight), MachineType.Pompe, "Pompe", button);
+            MachineButton(new Rect(x + column + space, top, column, buttonHeight), MachineType.Irrigateur, "Irrigateur", button);
+            top += buttonHeight + space;
 
             GUI.enabled = _economy.CanAfford(CollecteurCost);
-            if (GUI.Button(new Rect(x, top, column, button_height),
+            if (GUI.Button(new Rect(x, top, column, buttonHeight),
                     $"+ Collecteur\n{_collecteurMetal:F0} M", button)) BuyCollecteur();
             GUI.enabled = _collecteurs > 0;
-            if (GUI.Button(new Rect(x + column + space, top, column, button_height),
+            if (GUI.Button(new Rect(x + column + space, top, column, buttonHeight),
                     "− Collecteur\nrecycler", button)) RecycleCollecteur();
             GUI.enabled = true;
-            top += button_height + space;
+            top += buttonHeight + space;
 
             GUI.color = _removeMode ? new Color(1f, 0.6f, 0.5f) : Color.white;
-            if (GUI.Button(new Rect(x, top, column, button_height),
+            if (GUI.Button(new Rect(x, top, column, buttonHeight),
                     _removeMode ? "DÉMONTER" : "Démonter", button))
             {
                 _removeMode = !_removeMode;
@@ -832,11 +832,11 @@ namespace LANDANIX.Sandbox
 
             float speed = Time.timeScale;
             string speedLabel = speed >= 4.5f ? "vitesse ×5" : speed >= 1.5f ? "vitesse ×2" : "vitesse ×1";
-            if (GUI.Button(new Rect(x + column + space, top, column, button_height), speedLabel, button))
+            if (GUI.Button(new Rect(x + column + space, top, column, buttonHeight), speedLabel, button))
                 Time.timeScale = speed >= 4.5f ? 1f : speed >= 1.5f ? 5f : 2f;
 
-            if (GUI.Button(new Rect(x + panelWidth - column * 0.6f, y - button_height * 0.42f,
-                    column * 0.6f, button_height * 0.38f), "Réinit.", button))
+            if (GUI.Button(new Rect(x + panelWidth - column * 0.6f, y - buttonHeight * 0.42f,
+                    column * 0.6f, buttonHeight * 0.38f), "Réinit.", button))
                 ResetZone();
         }
 

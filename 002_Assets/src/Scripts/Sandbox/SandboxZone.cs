@@ -1234,15 +1234,15 @@ namespace LANDANIX.Sandbox
                 return;
             }
 
-            if (kb.digit1Key.wasPressedThisFrame) SpawnRobots(1);
-            if (kb.digit2Key.wasPressedThisFrame) SpawnRobots(10);
-            if (kb.digit3Key.wasPressedThisFrame) SpawnRobots(50);
-            if (kb.digit4Key.wasPressedThisFrame) SpawnRobots(100);
-            if (kb.digit5Key.wasPressedThisFrame) SpawnRobots(250);
+            if (kb.digit1Key.wasPressedThisFrame) SpawnRobots(RobotPresets[0]);
+            if (kb.digit2Key.wasPressedThisFrame) SpawnRobots(RobotPresets[1]);
+            if (kb.digit3Key.wasPressedThisFrame) SpawnRobots(RobotPresets[2]);
+            if (kb.digit4Key.wasPressedThisFrame) SpawnRobots(RobotPresets[3]);
+            if (kb.digit5Key.wasPressedThisFrame) SpawnRobots(RobotPresets[4]);
 
-            if (kb.wKey.wasPressedThisFrame) SpawnWaste(BatchLimit);
-            if (kb.xKey.wasPressedThisFrame) SpawnWaste(1000);
-            if (kb.cKey.wasPressedThisFrame) SpawnWaste(2000);
+            if (kb.wKey.wasPressedThisFrame) SpawnWaste(WastePresets[0]);
+            if (kb.xKey.wasPressedThisFrame) SpawnWaste(WastePresets[1]);
+            if (kb.cKey.wasPressedThisFrame) SpawnWaste(WastePresets[2]);
             if (kb.rKey.wasPressedThisFrame) SpawnWaste(_wasteCount);
 
             if (kb.oKey.wasPressedThisFrame) ToggleObstacles();
@@ -1369,7 +1369,7 @@ namespace LANDANIX.Sandbox
         {
             // Un terrain encombré met un peu plus longtemps : les relevés se
             // comparent donc par configuration, pas tous ensemble.
-            var averages = new SortedDictionary<int, float>();
+            var totals = new SortedDictionary<int, float>();
             var counts = new SortedDictionary<int, int>();
 
             foreach (var run in _history)
@@ -1380,9 +1380,9 @@ namespace LANDANIX.Sandbox
                 }
 
                 counts.TryGetValue(run.Robots, out int count);
-                averages.TryGetValue(run.Robots, out float sum);
+                totals.TryGetValue(run.Robots, out float sum);
                 counts[run.Robots] = count + 1;
-                averages[run.Robots] = sum + run.Duration;
+                totals[run.Robots] = sum + run.Duration;
             }
 
             GUI.color = new Color(0.04f, 0.05f, 0.07f, 0.88f);
@@ -1405,7 +1405,7 @@ namespace LANDANIX.Sandbox
             }
 
             float max = 0f;
-            foreach (var pair in averages)
+            foreach (var pair in totals)
             {
                 max = Mathf.Max(max, pair.Value / counts[pair.Key]);
             }
@@ -1427,7 +1427,7 @@ namespace LANDANIX.Sandbox
             GUI.color = Color.white;
 
             int index = 0;
-            foreach (var pair in averages)
+            foreach (var pair in totals)
             {
                 int robots = pair.Key;
                 float avg = pair.Value / counts[robots];

@@ -64,7 +64,7 @@ namespace LANDANIX.Sandbox
             {
                 name = "Planete Goldberg",
                 // Au-dela de 65535 sommets, le mesh unique exige l'index 32 bits.
-                indexFormat = positions.Count > 65535
+                indexFormat = positions.Count > ushort.MaxValue
                     ? UnityEngine.Rendering.IndexFormat.UInt32
                     : UnityEngine.Rendering.IndexFormat.UInt16
             };
