@@ -52,6 +52,14 @@ namespace LANDANIX.Tests
             // Case emmuree : aucun chemin.
             grid.SetBlocked(8, 5, true);
             Assert.False(DistanceField.From(grid, new Cell(1, 1)).TryBuildPath(new Cell(1, 8), path));
+
+            // Rectangles hors de la grille : aucune case du bord n'est bloquee ni liberee.
+            grid.Clear();
+            grid.SetBlocked(0, 3, true);
+            grid.BlockRectangle(20.0, 2.0, 25.0, 4.0);
+            grid.ClearRectangle(-5.0, 3.0, -1.0, 3.5);
+            Assert.True(grid.IsBlocked(0, 3));
+            Assert.Equal(1, grid.BlockedCount);
         }
 
         [Fact]

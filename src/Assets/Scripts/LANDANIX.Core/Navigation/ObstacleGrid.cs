@@ -85,6 +85,7 @@ namespace LANDANIX.Core.Navigation
         // Bloque toutes les cases du rectangle.
         public void BlockRectangle(double minX, double minZ, double maxX, double maxZ)
         {
+            if (!Overlaps(minX, minZ, maxX, maxZ)) return;
             Cell lo = WorldToCell(minX, minZ), hi = WorldToCell(maxX, maxZ);
             for (int y = lo.Y; y <= hi.Y; y++)
                 for (int x = lo.X; x <= hi.X; x++) SetBlocked(x, y, true);
@@ -93,9 +94,16 @@ namespace LANDANIX.Core.Navigation
         // Libere toutes les cases du rectangle.
         public void ClearRectangle(double minX, double minZ, double maxX, double maxZ)
         {
+            if (!Overlaps(minX, minZ, maxX, maxZ)) return;
             Cell lo = WorldToCell(minX, minZ), hi = WorldToCell(maxX, maxZ);
             for (int y = lo.Y; y <= hi.Y; y++)
                 for (int x = lo.X; x <= hi.X; x++) SetBlocked(x, y, false);
+        }
+
+        // Vrai si le rectangle touche la grille : hors d'elle, WorldToCell le ramenerait sur un bord.
+        private bool Overlaps(double minX, double minZ, double maxX, double maxZ)
+        {
+            return maxX >= MinX && maxZ >= MinZ && minX < MinX + Width * CellSize && minZ < MinZ + Height * CellSize;
         }
 
         // Visibilite directe par un trace de Bresenham : si UNE case du trace est
