@@ -82,6 +82,10 @@ namespace LANDANIX.Tests
             Assert.DoesNotContain("Moyenne", host.Labels[0]);
             Assert.EndsWith(";oui;non", File.ReadAllLines(zone.CsvPath).Last());
             Assert.Equal(3, zone.RunCount);
+            // Désactivée puis réactivée : le relevé relu ne s'ajoute pas à la liste en mémoire.
+            zone.gameObject.SetActive(false);
+            zone.gameObject.SetActive(true);
+            Assert.Equal(3, zone.RunCount);
 
             host.Button("Courbe");
             Assert.Contains("Durée selon l'effectif — 500 déchets, terrain nu", host.Labels);
@@ -99,6 +103,11 @@ namespace LANDANIX.Tests
             host.Click(at.x, at.y);
             Assert.Contains("ROBOT 0 EN MAIN", host.Labels[0]);
             Assert.True(zone.RunTainted);
+            // Sans matériaux « en main » ni « chargé », le robot en main garde celui de base.
+            Start.Set(zone, "_robotControlledMaterial", null);
+            Start.Set(zone, "_robotCarryingMaterial", null);
+            host.Frames(1);
+            Assert.Equal(zone.RobotCount, host.DrawCalls.Where(call => call.Mesh == "Robot").Sum(call => call.Instances));
 
             // Un dechet loin du depot et des robots.
             var waste = Start.Field<Vector3[]>(zone, "_wastePositions");
@@ -168,6 +177,37 @@ namespace LANDANIX.Tests
             Assert.Contains("EN MAIN — en attente   [en attente d'ordre]", host.Labels[0]);
             host.Button("Relâcher");
             Assert.Contains("Toucher un robot pour le prendre en main", host.Labels[0]);
+
+            // Terrain encombré : en main derrière le mur (z 18 à 21, x -48 à 27), le robot
+            // rejoint un déchet du côté du dépôt en contournant le mur, pas à travers.
+            host.Button("Masquer");
+            host.Key("o");
+            robots = Start.Field<Vector3[]>(zone, "_robotPositions");
+            at = Start.ScreenOf(robots.First(r => Clear(r)));
+            host.Click(at.x, at.y);
+            int held = Start.Field<int>(zone, "_controlled");
+            waste = Start.Field<Vector3[]>(zone, "_wastePositions");
+            alive = Start.Field<bool[]>(zone, "_wasteAlive");
+            point = Enumerable.Range(0, 100).Select(k => new Vector3(k % 10 - 5f, 0f, 24f + k / 10)).First(p => Clear(p) &&
+                Enumerable.Range(0, waste.Length).All(i => !alive[i] || Vector3.Distance(new Vector3(waste[i].x, 0f, waste[i].z), p) > 4.5f));
+            at = Start.ScreenOf(point);
+            host.Click(at.x, at.y);
+            host.Until(() => host.Labels[0].Contains("en attente"), 600);
+            Assert.DoesNotContain("chargé", host.Labels[0]);
+            robots = Start.Field<Vector3[]>(zone, "_robotPositions");
+            claimed = Start.Field<int[]>(zone, "_wasteClaimedBy");
+            int south = Enumerable.Range(0, waste.Length).First(i => alive[i] && claimed[i] < 0 && Mathf.Abs(waste[i].x) < 15f && waste[i].z > 2f && waste[i].z < 15f &&
+                Clear(waste[i]) && robots.All(r => Vector3.Distance(r, new Vector3(waste[i].x, 0f, waste[i].z)) > 5f));
+            at = Start.ScreenOf(new Vector3(waste[south].x, 0f, waste[south].z));
+            host.Click(at.x, at.y);
+            Assert.Contains("[ramasser un déchet]", host.Labels[0]);
+            for (int i = 0; i < 600 && !host.Labels[0].Contains("· chargé"); i++)
+            {
+                host.Frames(1);
+                Vector3 robot = Start.Field<Vector3[]>(zone, "_robotPositions")[held];
+                Assert.False(Mathf.Abs(robot.x) < 20f && robot.z > 19f && robot.z < 20f, "robot à travers le mur");
+            }
+            Assert.Contains("· chargé", host.Labels[0]);
         }
 
         [Fact]

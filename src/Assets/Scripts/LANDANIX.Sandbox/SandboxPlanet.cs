@@ -55,8 +55,15 @@ namespace LANDANIX.Sandbox
                 return;
             _rebuildQueued = true;
 
-            _rebuildQueued = false;
-            RebuildIfNeeded();
+#if UNITY_EDITOR
+            // Reconstruction différée : détruire un mesh ou changer le filtre n'est pas permis pendant la validation.
+            UnityEditor.EditorApplication.delayCall += () =>
+            {
+                _rebuildQueued = false;
+                if (this != null && isActiveAndEnabled)
+                    RebuildIfNeeded();
+            };
+#endif
         }
 
         public void RebuildIfNeeded()

@@ -606,6 +606,15 @@ namespace LANDANIX.Sandbox
             if (reverse)
             {
                 _scratchCells.Reverse();
+
+                // Le chemin part du robot : son tronçon vers le centre, puis le lissage
+                // coupe vers la destination dès qu'elle se voit.
+                Cell start = _grid.WorldToCell(_robotPositions[robot].x, _robotPositions[robot].z);
+                if (_field.TryBuildPath(start, _legCells))
+                {
+                    _scratchCells.InsertRange(0, _legCells);
+                    PathSmoother.Smooth(_grid, _scratchCells);
+                }
             }
 
             for (int i = 0; i < _scratchCells.Count; i++)
@@ -864,6 +873,8 @@ namespace LANDANIX.Sandbox
                 }
 
                 _csvPath = path;
+                // Le fichier tient tous les relevés : relu à chaque activation, il remplace la liste.
+                _history.Clear();
                 foreach (string line in System.IO.File.ReadAllLines(path))
                 {
                     string[] cells = line.Split(';');
@@ -1185,7 +1196,7 @@ namespace LANDANIX.Sandbox
             DrawInstanced(_wasteMaterial, _wasteMesh, _wasteMatrices, bounds);
             DrawInstanced(_robotMaterial, _robotMesh, _idleRobotMatrices, bounds);
             DrawInstanced(_robotCarryingMaterial != null ? _robotCarryingMaterial : _robotMaterial, _robotMesh, _carryingRobotMatrices, bounds);
-            DrawInstanced(_robotControlledMaterial != null ? _robotControlledMaterial : _robotCarryingMaterial, _robotMesh, _controlledRobotMatrices, bounds);
+            DrawInstanced(_robotControlledMaterial != null ? _robotControlledMaterial : _robotCarryingMaterial != null ? _robotCarryingMaterial : _robotMaterial, _robotMesh, _controlledRobotMatrices, bounds);
         }
 
         private static void DrawInstanced(Material material, Mesh mesh, List<Matrix4x4> matrices, Bounds bounds)
@@ -1503,8 +1514,9 @@ namespace LANDANIX.Sandbox
         private readonly List<Matrix4x4> _idleRobotMatrices = new List<Matrix4x4>();
         private readonly List<Matrix4x4> _carryingRobotMatrices = new List<Matrix4x4>();
         private readonly List<Matrix4x4> _controlledRobotMatrices = new List<Matrix4x4>();
-        // Réutilisé pour chaque itinéraire : un seul tampon pour tout calculer.
+        // Réutilisés pour chaque itinéraire : un tampon pour le chemin, un pour le tronçon du robot au centre.
         private readonly List<Cell> _scratchCells = new List<Cell>();
+        private readonly List<Cell> _legCells = new List<Cell>();
 
         #region Rendu
         [Header("Références")]
